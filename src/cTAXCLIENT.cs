@@ -126,8 +126,6 @@ namespace com.bratanix
 			byte [] bytStOut;
 			byte [] Header      = new byte[64];
 
-			// Starts at -9 so an exception before the status arrives returns -9, with the message
-			// in retStr.
 			int recBytes        = -9;
 			int Reclength       =0;
 
@@ -305,8 +303,9 @@ namespace com.bratanix
 
 			catch (Exception e)
 			{
+				// Any exception returns -9, with the message in retStr.
 				retStr   = e.Message;
-				return recBytes;
+				return -9;
 			}
 
 			if (Reclength>0)

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using com.bratanix;
 using Xunit;
@@ -70,8 +71,12 @@ namespace com.bratanix.tests
 			Assert.NotEqual("", client.retStr);
 		}
 
-		[Fact]
-		public void ShortSignatureReturnsMinus9()
+		// Status 0 and a signature of 10 bytes announced: 3 bytes of it sent, or the connection
+		// reset after the status.
+		[Theory]
+		[InlineData(11, false)]
+		[InlineData(4, true)]
+		public void CutAnswerReturnsMinus9(int sent, bool reset)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			cTAXCLIENT client = Client(listener, false);
@@ -81,8 +86,13 @@ namespace com.bratanix.tests
 				{
 					NetworkStream stream = device.GetStream();
 					stream.ReadExactly(new byte[64 + 4]);
-					// Status 0, a signature of 10 bytes announced, 3 sent.
-					stream.Write(new byte[] { 0, 0, 0, 0, 0, 0, 0, 10, 65, 66, 67 });
+					stream.Write(new byte[] { 0, 0, 0, 0, 0, 0, 0, 10, 65, 66, 67 }, 0, sent);
+					if (reset)
+					{
+						// Resets once the client has had time to read the status.
+						Thread.Sleep(500);
+						device.Client.Close(0);
+					}
 				}
 			});
 			Assert.Equal(-9, client.GetSign("text"));
