@@ -164,7 +164,7 @@ namespace com.bratanix
 
 					try
 					{
-						s = new Socket(AddressFamily.InterNetwork, SocketType.Stream,ProtocolType.Tcp);
+						s = new Socket(ipAddress.AddressFamily, SocketType.Stream,ProtocolType.Tcp);
 					}
 					catch(Exception e)
 					{
@@ -180,6 +180,7 @@ namespace com.bratanix
 					catch(Exception e)
 					{
 						retStr = e.Message;
+						s.Close();
 						// A failed connect moves on to the next resolved address, and retStr keeps
 						// the last error.
 						continue;
@@ -305,6 +306,10 @@ namespace com.bratanix
 			{
 				// Any exception returns -9, with the message in retStr.
 				retStr   = e.Message;
+				if (s != null)
+				{
+					s.Close();
+				}
 				return -9;
 			}
 
