@@ -126,7 +126,7 @@ namespace com.bratanix
 			byte [] bytStOut;
 			byte [] Header      = new byte[64];
 
-			int recBytes        = -9;
+			int status          = -9;
 			int Reclength       =0;
 
 			ArrayList RetBytes = new ArrayList();
@@ -255,14 +255,14 @@ namespace com.bratanix
 						Array.Reverse(bytStOut, 0, 4);
 				}
 				
-				recBytes     = BitConverter.ToInt32(bytStOut,0);
+				status       = BitConverter.ToInt32(bytStOut,0);
 					
 				// A nonzero status from the device is returned unchanged, and no signature is
 				// read.
-				if (recBytes != 0)
+				if (status != 0)
 				{
 					s.Close();
-					return recBytes;
+					return status;
 				}
 
 				nLen    = s.Receive(bytStOut,4,SocketFlags.None);
