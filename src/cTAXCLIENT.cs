@@ -122,7 +122,7 @@ namespace com.bratanix
 			System.Text.Encoding encoding = System.Text.Encoding.UTF8;
 
 			byte [] bytOut      = encoding.GetBytes(src);
-			byte [] bytOut1     = new byte[1024];
+			byte [] bytIn       = new byte[1024];
 			byte [] bytStOut;
 			byte [] Header      = new byte[64];
 
@@ -286,7 +286,7 @@ namespace com.bratanix
 				while(Reclength >0)
 				{
 
-					if ((nLen  = s.Receive(bytOut1,bytOut1.Length,SocketFlags.None))==0)
+					if ((nLen  = s.Receive(bytIn,bytIn.Length,SocketFlags.None))==0)
 					{
 						break;
 					}
@@ -294,7 +294,7 @@ namespace com.bratanix
 					Reclength-=nLen;
 					bytStOut     = new byte[nLen];
 
-					Array.Copy(bytOut1,0,bytStOut,0,nLen);
+					Array.Copy(bytIn,0,bytStOut,0,nLen);
 					RetBytes.AddRange(bytStOut);
 	
 				}
